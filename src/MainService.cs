@@ -616,7 +616,7 @@ namespace Torrimex.HService
             TraceFilter.WriteLine(TraceLevel.Info, "Stopping. Version: " + GetAssemblyVersion());
             // Reset the lock timeout to the value it was when we started. This could be a foregroundlockcount value 
             // instead.
-            SystemParametersInfo(SPI_SETFOREGROUNDLOCKTIMEOUT, _ForegroundWindowLockTimeout, IntPtr.Zero, SPIF_UPDATEINIFILE | SPIF_SENDWININICHANGE);
+            SystemParametersInfo(SPI_SETFOREGROUNDLOCKTIMEOUT, 0, (IntPtr)_ForegroundWindowLockTimeout, SPIF_UPDATEINIFILE | SPIF_SENDWININICHANGE);
 
             // shut systems down gracefully
             ArrayList exceptionList = new ArrayList();
