@@ -94,7 +94,7 @@ namespace Torrimex.HService
         private OsdController mOSDController;
         private USBRestartController mUSBRestartController;
         /// <summary>
-        /// References returned by Marshal, kept so UnmarshalControllers can use them later.
+        /// References returned by Marshal.
         /// </summary>
         private ObjRef mCIPControllerObjRef;
         private ObjRef mNavbusControllerObjRef;
@@ -133,27 +133,26 @@ namespace Torrimex.HService
         }
         
         /// <summary>
-        /// Failures are collected so that one bad reference does not stop the others. Null entries
-        /// belong to controllers that were never created or never published. The references are
-        /// kept afterwards.
+        /// Disconnects the published controllers so that clients can no longer reach them.
+        /// Failures are collected so that one bad controller does not stop the others. Null entries
+        /// belong to controllers that were never created.
         /// </summary>
         private void UnmarshalControllers()
         {
             List<Exception> exceptionList = new List<Exception>();
-            ObjRef[] theObjRefs = new ObjRef[] { mCIPControllerObjRef,
-                                                 mHealthControllerObjRef,
-                                                 mOSDControllerObjRef,
-                                                 mNavbusControllerObjRef,
-                                                 mNCSControllerObjRef,
-                                                 mNCSControllerObjRef,
-                                                 mNMEAControllerObjRef,
-                                                 mUSBRestartControllerObjRef };
-            foreach (ObjRef aCurrentRef in theObjRefs)
+            MarshalByRefObject[] theControllers = new MarshalByRefObject[] { mCIPController,
+                                                                             mHealthController,
+                                                                             mOSDController,
+                                                                             mNavbusController,
+                                                                             mNCSController,
+                                                                             mNMEAController,
+                                                                             mUSBRestartController };
+            foreach (MarshalByRefObject aCurrentController in theControllers)
             {
                 try
                 {
-                    if (aCurrentRef != null)
-                        RemotingServices.Unmarshal(aCurrentRef);
+                    if (aCurrentController != null)
+                        RemotingServices.Disconnect(aCurrentController);
                 }
                 catch (Exception ex)
                 {

@@ -41,11 +41,13 @@ namespace Torrimex.HService
         }
 
         /// <summary>
-        /// Removes any existing registration under the same name so the new install can create it.
-        /// The exit code is ignored, so a missing service is not an error.
+        /// Stops and removes any existing registration under the same name so the new install can
+        /// create it; a running service would only be marked for deletion. The exit codes are
+        /// ignored, so a missing service is not an error.
         /// </summary>
         private void ProjectInstaller_BeforeInstall(object sender, InstallEventArgs e)
         {
+            StopService();
             DeleteServiceConfiguration();
         }
 
@@ -151,13 +153,15 @@ namespace Torrimex.HService
         /// </summary>
         private int RunProcess(string fileName, string args)
         {
-            Process process = new Process();
-            process.StartInfo.FileName = fileName;
-            process.StartInfo.Arguments = args;
-            process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
-            process.Start();
-            process.WaitForExit();
-            return process.ExitCode;
+            using (Process process = new Process())
+            {
+                process.StartInfo.FileName = fileName;
+                process.StartInfo.Arguments = args;
+                process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+                process.Start();
+                process.WaitForExit();
+                return process.ExitCode;
+            }
         }
     }
 }

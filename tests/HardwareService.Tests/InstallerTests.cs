@@ -27,9 +27,10 @@ namespace Torrimex.Tests
         }
 
         [Fact]
-        public void InstallReplacesAndConfiguresTheServiceAndUninstallStopsAndDeletesIt()
+        public void InstallStopsReplacesAndConfiguresTheServiceAndUninstallStopsAndDeletesIt()
         {
-            Assert.Equal(new[] { "sc stand-in: delete Torrimex Hardware Service",
+            Assert.Equal(new[] { "net stand-in: stop Torrimex Hardware Service",
+                                 "sc stand-in: delete Torrimex Hardware Service",
                                  "sc stand-in: config Torrimex Hardware Service type= interact type= own" },
                          InstallUtil(""));
             Assert.Equal(new[] { "net stand-in: stop Torrimex Hardware Service",

@@ -58,6 +58,8 @@ namespace Torrimex.Tests
         public void CustomCodesUnpublishAndRepublish()
         {
             mRun.Runner.Command(128);
+            Assert.Throws<System.Runtime.Remoting.RemotingException>(
+                () => ServiceRun.Client<IController>("NCSController").IsRunning);
             mRun.Runner.Command(129);
             mRun.Runner.Command(130);
             Assert.DoesNotContain("remoting interfaces", mRun.Log());
