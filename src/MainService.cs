@@ -483,11 +483,10 @@ namespace Torrimex.HService
             switch (m.Msg)
             {
                 case WM_POWERBROADCAST:
-                    IntPtr wparam = m.WParam;
                     // Only the low 16 bits of WParam pick the event. Values not named in the enum,
                     // and events other than the two queries, leave m.Result unchanged so Windows
                     // proceeds normally.
-                    switch ((WM_POWERBROADCAST_EVENTS)(UInt16)wparam.ToInt32())
+                    switch ((WM_POWERBROADCAST_EVENTS)(UInt16)m.WParam.ToInt32())
                     {
                         case WM_POWERBROADCAST_EVENTS.PBT_APMQUERYSTANDBY:
                         case WM_POWERBROADCAST_EVENTS.PBT_APMQUERYSUSPEND:
@@ -499,7 +498,7 @@ namespace Torrimex.HService
 
                             // We need to do the fast shutdown on a thread here or it will
                             // deadlock in kStopService.
-                            m.Result = (IntPtr)MainService.BROADCAST_QUERY_DENY;
+                            m.Result = (IntPtr)BROADCAST_QUERY_DENY;
                             ThreadPool.QueueUserWorkItem(FastWindowsShutdownWorkItem);
                             break;
                     }
